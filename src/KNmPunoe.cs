@@ -40,9 +40,10 @@ namespace KNmPunoeBD
 		private string g_valueB;
 
 		/// <summary>
-		/// Retries once after a reconnect on a communication error or a timeout. A failure during
-		/// the retry is not caught by this try, so it reaches the caller as the raw WCF exception
-		/// rather than a COMException.
+		/// Retries once after a reconnect on a communication error. A timeout is reported, not
+		/// retried, since the server may already have applied the delta. A failure during the retry
+		/// is not caught by this try, so it reaches the caller as the raw WCF exception rather than
+		/// a COMException.
 		/// </summary>
 		public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
 		{   
@@ -72,15 +73,9 @@ namespace KNmPunoeBD
                 if (temp == null) return DBNull.Value;
                 return temp;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {      
-                InicializaServer();
-
-                object temp;
-                temp = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (temp == null) return DBNull.Value;
-                return temp;
-                
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -90,7 +85,7 @@ namespace KNmPunoeBD
 
         /// <summary>
         /// Normalises the COM arguments into the object[] that the contract expects, then calls the
-        /// service and retries once after a reconnect, as AS_ApplyUpdates does.
+        /// service and retries once after a reconnect on a communication error or a timeout.
         /// </summary>
         public object AS_GetRecords(
             string ProviderName,
@@ -541,14 +536,10 @@ namespace KNmPunoeBD
                 pDataOUT = o;
                 return retorno;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] _pDataIN = (object[])pDataIN;
-                object[] o;
-                int retorno = com.EjecutarSQL(_pDataIN, out o, out pStError);
-                pDataOUT = o;
-                return retorno;
+                // The server may already have run the statement, so it is not run again.
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -559,8 +550,8 @@ namespace KNmPunoeBD
 		#region IAppServer Members
 
         /// <summary>
-        /// Rebuilds the channel and then replays the stored login. The old channel is replaced
-        /// without being closed or aborted. A return value of 1 from ProgramLogin is treated as a
+        /// Rebuilds the channel and then replays the stored login. The old channel is aborted
+        /// and replaced. A return value of 1 from ProgramLogin is treated as a
         /// failed login and raised with its error text.
         /// </summary>
         private void InicializaServer()
@@ -580,7 +571,7 @@ namespace KNmPunoeBD
 
 		/// <summary>
 		/// Always creates a new channel, even if one already exists. The previous channel is
-		/// dropped without being closed.
+		/// aborted, which never throws, even when it has faulted.
 		/// </summary>
 		public void Set_Appserver(string valueA, string valueB)
 		{
@@ -588,6 +579,7 @@ namespace KNmPunoeBD
             g_valueB = valueB;
             ServiceWrapper<KNmPunoeBD.ServiceReference.IKNmPunoeWCF> svcWrapper =
 						new ServiceWrapper<KNmPunoeBD.ServiceReference.IKNmPunoeWCF>(valueA, valueB);
+			if (com != null) ((IClientChannel)com).Abort();
 			com = svcWrapper.Channel;
 		}
 		private void OnChannelFaulted(object sender, EventArgs e)

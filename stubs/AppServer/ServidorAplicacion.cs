@@ -26,6 +26,11 @@ namespace AppServer
 
         public int Port { get; }
 
+        /// <summary>
+        /// How long each reply waits after its call has run, so that a test can make a call time out.
+        /// </summary>
+        public TimeSpan Demora { get; set; }
+
         ServidorAplicacion(TcpListener escucha)
         {
             this.escucha = escucha;
@@ -104,6 +109,7 @@ namespace AppServer
                                     new ArraySegment<byte>(Leer(flujo, LeerLongitud(flujo))), buffers);
                                 ArraySegment<byte> respuesta = codificador.WriteMessage(
                                     Despachar(peticion, servicio), int.MaxValue, buffers);
+                                Thread.Sleep(Demora);
                                 flujo.WriteByte(0x06);
                                 EscribirLongitud(flujo, respuesta.Count);
                                 flujo.Write(respuesta.Array, respuesta.Offset, respuesta.Count);

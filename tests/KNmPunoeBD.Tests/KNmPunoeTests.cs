@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using AppServer;
 using KNmPunoeBD;
 using Xunit;
@@ -28,6 +30,17 @@ namespace KNmPunoeBD.Tests
             KNmPunoe cliente = new KNmPunoe();
             cliente.Set_Appserver("localhost", servidor.Port.ToString());
             cliente.ProgramLogin(new object[] { usuario }, out _, out _);
+            return cliente;
+        }
+
+        /// <summary>
+        /// Makes the client's calls time out while the stand-in holds its replies for a second.
+        /// </summary>
+        KNmPunoe SinEsperar(KNmPunoe cliente)
+        {
+            ((IContextChannel)typeof(KNmPunoe).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(cliente)).OperationTimeout = TimeSpan.FromMilliseconds(300);
+            servidor.Demora = TimeSpan.FromSeconds(1);
             return cliente;
         }
 
@@ -76,6 +89,13 @@ namespace KNmPunoeBD.Tests
             Assert.Equal(delta, filas);
             Assert.Equal(2, recsOut);
             Assert.Equal("", parametros);
+
+            // A call that times out after the server applied the delta is reported, not replayed.
+            using KNmPunoe lento = SinEsperar(Conectar("ANA"));
+            Assert.EndsWith("por favor ingrese nuevamente", Assert.Throws<COMException>(
+                () => lento.AS_ApplyUpdates("LENTO", new object[] { 1 }, 0, out _, ref ownerData)).Message);
+            servidor.Demora = TimeSpan.Zero;
+            Assert.Equal(new object[] { 1 }, lento.AS_GetRecords("LENTO", -1, out _, 0, null, ref parametros, ref ownerData));
         }
 
         [Fact]
@@ -113,6 +133,7 @@ namespace KNmPunoeBD.Tests
             Assert.Equal(1, cliente.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out string error));
             Assert.Equal(new object[] { "SELECT 1", "ANA", "EMP1" }, salida);
             Assert.Equal("", error);
+            Assert.Throws<COMException>(() => SinEsperar(cliente).EjecutarSQL(new object[] { "UPDATE" }, out _, out _));
         }
 
         [Fact]
