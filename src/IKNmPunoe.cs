@@ -10,7 +10,7 @@ namespace KNmPunoeBD
         /// <summary>
         /// Must be the first call on a new instance. All other members use the channel it creates.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         /// <summary>
         /// Returns the service's login code. InicializaServer treats 1 as a failure.
         /// </summary>

@@ -36,8 +36,8 @@ namespace KNmPunoeBD
 		/// Arguments from the last Set_Appserver call, replayed by InicializaServer to rebuild the
 		/// channel.
 		/// </summary>
-		private string g_valueA;
-		private string g_valueB;
+		private string g_host;
+		private string g_port;
 
 		/// <summary>
 		/// Retries once after a reconnect on a communication error. A timeout is reported, not
@@ -556,7 +556,7 @@ namespace KNmPunoeBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             if (ProgramLogin(
                 g_data_in,
@@ -573,12 +573,12 @@ namespace KNmPunoeBD
 		/// Always creates a new channel, even if one already exists. The previous channel is
 		/// aborted, which never throws, even when it has faulted.
 		/// </summary>
-		public void Set_Appserver(string valueA, string valueB)
+		public void Set_Appserver(string host, string port)
 		{
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             ServiceWrapper<KNmPunoeBD.ServiceReference.IKNmPunoeWCF> svcWrapper =
-						new ServiceWrapper<KNmPunoeBD.ServiceReference.IKNmPunoeWCF>(valueA, valueB);
+						new ServiceWrapper<KNmPunoeBD.ServiceReference.IKNmPunoeWCF>(host, port);
 			if (com != null) ((IClientChannel)com).Abort();
 			com = svcWrapper.Channel;
 		}
