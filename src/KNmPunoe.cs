@@ -103,7 +103,7 @@ namespace KNmPunoeBD
             // example DBNull is sent as [""].
             if (Params is DBNull) Params = "";
             // Any non-array value, including a single scalar, is wrapped into a one-element array.
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 _CorParams = (object[])Params;                
             }
@@ -467,8 +467,7 @@ namespace KNmPunoeBD
                 // The cast sits inside the try, so a wrong argument type comes back as a
                 // COMException carrying the cast message.
                 object[] _pDataIN = (object[])pDataIN;
-                int retorno = com.GenerarRMT(_pDataIN);
-                return retorno;
+                return com.GenerarRMT(_pDataIN);
             }
             catch (FaultException ex)
             {
