@@ -546,7 +546,7 @@ namespace KNmPunoeBD
             }
         }
 
-		#region IAppServer Members
+		#region Channel
 
         /// <summary>
         /// Rebuilds the channel and then replays the stored login. The old channel is aborted
